@@ -1,0 +1,11 @@
+namespace WindDataLoader
+{
+    public enum DownloadingState
+    {
+        Idle,
+        Success,
+        Failed,
+        NoData,
+        NotCompleted
+    }
+}
