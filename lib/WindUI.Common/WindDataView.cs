@@ -35,8 +35,8 @@ namespace WindUI.Common
         public void ForceReloadData()
         {
             _grid.ItemsSource = (from bin in Project.WindDatas
-                   from raw in bin.Data.ToWindRawDataArray()
-                   select new { 时间 = bin.AcquiredTime, 高度 = raw.Range, 风速 = raw.WindSpeed, 风向 = raw.WindDirection, 垂直风速 = raw.VerticalAirFlow, 信噪比 = raw.WindSNR }).ToList();
+                                 from raw in bin.Data.ToWindRawDataArray()
+                                 select new { 时间 = bin.AcquiredTime, 高度 = raw.Range, 风速 = raw.WindSpeed, 风向 = raw.WindDirection, 垂直风速 = raw.VerticalAirFlow, 信噪比 = raw.WindSNR }).ToList();
         }
     }
 }
