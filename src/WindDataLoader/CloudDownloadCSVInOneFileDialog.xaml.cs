@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Wind.Data;
 using WindCache.DataFile;
-using Wind.Data.FilterFacility;
 using System.Threading;
 using System.IO;
 using System.Data.SqlServerCe;

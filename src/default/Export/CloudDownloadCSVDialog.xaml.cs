@@ -1,4 +1,3 @@
-using LidarWare.Controls.WPF.Converter;
 using Microsoft.Win32;
 using System;
 using System.Data.Linq;
