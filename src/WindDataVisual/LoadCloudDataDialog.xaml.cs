@@ -283,7 +283,7 @@ namespace WindDataVisual
                                     gennerator.AvgType = avgType;
                                     gennerator.StartTime = dtBegin;
 
-                                    DateTime dtLast = dtEnd;
+                                    DateTime dtLast = dtBegin;
                                     WindDataAvgGennerator avgGenerator = new WindDataAvgGennerator();
                                     for (DateTime dt = gennerator.Current; dt <= dtEnd; dt = gennerator.Next)
                                     {

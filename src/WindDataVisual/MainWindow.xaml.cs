@@ -30,6 +30,8 @@ namespace WindDataVisual
             InitializeComponent();
 
             _dsVerticalAirFlow.SetXYMapping(wd => new Point(wd.VerticalWindSpeed, wd.Height));
+            _dgWindGraph.ItemsSource = _windGraphDataSource;
+            _dgWindProfile.ItemsSource = _windProfileDataSource;
             this._productTileControl.ProductName = "风廓线激光雷达";
             _productTileControl.CompanyName = "VELNONIA";
             this.Closing += MainWindow_Closing;
@@ -77,6 +79,7 @@ namespace WindDataVisual
             var mask = new SystemLoadingControl();
 
             mask.SetValue(Grid.RowProperty, 2);
+            layout.Children.Add(mask);
             mask.Processing();
             Thread.Sleep(1000);
             //加载线程
@@ -317,6 +320,9 @@ namespace WindDataVisual
 
         public void EndLoadingData()
         {
+            if (_windGraphDataSource.Count == 0) return;
+            _verticalCursor.Minimum = Helper.ToPlotValue(_windGraphDataSource.Min(d => d.AcquiredAt));
+            _verticalCursor.Maximum = Helper.ToPlotValue(_windGraphDataSource.Max(d => d.AcquiredAt));
         }
 
         #endregion

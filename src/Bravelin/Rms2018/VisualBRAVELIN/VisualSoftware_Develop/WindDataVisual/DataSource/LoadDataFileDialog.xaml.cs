@@ -256,7 +256,7 @@ namespace WindDataVisual
                                     AvgTimeGennerator gennerator = new AvgTimeGennerator();
                                     gennerator.AvgType = Average_Type;
                                     gennerator.StartTime = dtBegin;
-                                    DateTime dtLast = dtEnd;
+                                    DateTime dtLast = dtBegin;
 
                                     WindDataAvgGennerator dataGennerator = new WindDataAvgGennerator();
                                     AddMessage("加载中 ... 0");
