@@ -31,7 +31,8 @@ namespace LidarWare.Controls.WPF
                 if (!_datePicker.SelectedDate.HasValue)
                     return null;
                 TimeSpan time;
-                TimeSpan.TryParse(_txtTime.Text, out time);
+                if (!TimeSpan.TryParse(_txtTime.Text, out time) || time < TimeSpan.Zero || time >= TimeSpan.FromDays(1))
+                    time = TimeSpan.Zero;
                 return _datePicker.SelectedDate.Value.Date + time;
             }
         }

@@ -294,7 +294,7 @@ namespace WindDataVisual
                                         // Clear to prepare caculating
                                         avgGenerator.ClearToCaculating();
                                         IEnumerable<WindData> windDatas = from w in dataList
-                                                                          where w.AcquiredTime >= dtLast && w.AcquiredTime <= dt
+                                                                          where w.AcquiredTime > dtLast && w.AcquiredTime <= dt
                                                                           orderby w.AcquiredTime
                                                                           select new WindData()
                                                                           {

@@ -321,7 +321,7 @@ namespace WindDataVisual
         public void EndLoadingData()
         {
             if (_windGraphDataSource.Count == 0) return;
-            _verticalCursor.Minimum = Helper.ToPlotValue(_windGraphDataSource.Min(d => d.AcquiredAt));
+            _verticalCursor.Minimum = Helper.ToPlotValue(_windGraphDataSource.Min(d => d.AcquiredAt).AddSeconds(-1));
             _verticalCursor.Maximum = Helper.ToPlotValue(_windGraphDataSource.Max(d => d.AcquiredAt));
         }
 

@@ -61,10 +61,10 @@ namespace WindDataVisual.Tests
             try
             {
                 var dtBegin = new DateTime(2026, 3, 1, 8, 0, 0);
-                var dtEnd = dtBegin.AddMinutes(12);
+                var dtEnd = dtBegin.AddMinutes(10);
                 var project = new WindAnalystProject { DataRoot = folder, RawDataFileName = "raw.wdf" };
                 project.BeginSaveRawData();
-                // 08:00:30 and 08:04:30 fall in the first 5-minute window, 08:06:00 in the second.
+                // 08:00:30 and 08:04:30 fall in the first 5-minute window, 08:06:00 in the second, which ends at the end time.
                 foreach (var (seconds, speed, direction) in new[] { (30, 2f, 90f), (270, 4f, 90f), (360, 5f, 180f) })
                     project.SaveRawData(new WindDataBin { AcquiredTime = dtBegin.AddSeconds(seconds), NumberOfDoors = 1, Data = new[] { Door(100, speed, direction) }.ToBinary() });
                 project.SaveBasicInfo(dtBegin, dtEnd, 3);
@@ -77,7 +77,7 @@ namespace WindDataVisual.Tests
                     var gennerator = new AvgTimeGennerator { AvgType = AverageType.Average5m, StartTime = dtBegin };
                     var dataGennerator = new WindDataAvgGennerator();
                     DateTime dtLast = dtBegin;
-                    for (DateTime dt = gennerator.Current; dt < dtEnd; dt = gennerator.Next)
+                    for (DateTime dt = gennerator.Current; dt <= dtEnd; dt = gennerator.Next)
                     {
                         dataGennerator.ClearToCaculating();
                         foreach (var w in dataFile.Wind_Data.Where(w => w.Acq_time > dtLast && w.Acq_time <= dt))

@@ -224,7 +224,7 @@ namespace WindDataVisual
                                 DateTime dtLast = dtBegin;
                                 {
                                     WindDataAvgGennerator avgDataGen = new WindDataAvgGennerator();
-                                    for (DateTime dt = avgGen.Current; dt < dtEnd; dt = avgGen.Next)
+                                    for (DateTime dt = avgGen.Current; dt <= dtEnd; dt = avgGen.Next)
                                     {
                                         if (_stopDownLoading)
                                         {

@@ -35,6 +35,7 @@ namespace WindDataVisual
         {
             InitializeComponent();
             cbxTypes.SelectionChanged += new SelectionChangedEventHandler(cbxTypes_SelectionChanged);
+            Average_Type = GetAvgType();
             DownLoadingResult = DownloadingState.Idle;
             SetButtonState(DownLoadingResult);
         }
@@ -262,7 +263,7 @@ namespace WindDataVisual
                                     AddMessage("加载中 ... 0");
 
                                     double totalSeconds = (dtEnd - dtBegin).TotalSeconds;
-                                    for (DateTime dt = gennerator.Current; dt < dtEnd; dt = gennerator.Next)
+                                    for (DateTime dt = gennerator.Current; dt <= dtEnd; dt = gennerator.Next)
                                     {
                                         if (_stopDownLoading)
                                         {
