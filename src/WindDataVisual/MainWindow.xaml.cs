@@ -320,6 +320,7 @@ namespace WindDataVisual
 
         public void EndLoadingData()
         {
+            VerticalCursor_ValueChanged(_verticalCursor, new CursorValueChangedEventArgs(_verticalCursor.Value));
             if (_windGraphDataSource.Count == 0) return;
             _verticalCursor.Minimum = Helper.ToPlotValue(_windGraphDataSource.Min(d => d.AcquiredAt).AddSeconds(-1));
             _verticalCursor.Maximum = Helper.ToPlotValue(_windGraphDataSource.Max(d => d.AcquiredAt));
