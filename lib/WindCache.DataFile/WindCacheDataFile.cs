@@ -74,6 +74,8 @@ namespace WindCache.DataFile
                 Basic_Info.Submit(transaction);
                 transaction.Commit();
             }
+            Wind_Data.Submitted();
+            Basic_Info.Submitted();
         }
 
         public void Dispose()
@@ -151,6 +153,13 @@ namespace WindCache.DataFile
                     command.ExecuteNonQuery();
                 }
             }
+        }
+
+        /// <summary>
+        /// 提交成功后清除已写入的待插入行
+        /// </summary>
+        internal void Submitted()
+        {
             _pending.Clear();
             _rows = null;
         }

@@ -75,15 +75,23 @@ namespace WindDataLoader
         }
 
         /// <summary>
-        /// 写入并关闭原始数据文件
+        /// 写入并关闭原始数据文件；文件已关闭时什么也不做
         /// </summary>
         public void EndSaveRawData()
         {
-            _dataFile.SubmitChanges();
-            _dataFile.Dispose();
-            _connection.Dispose();
-            _dataFile = null;
-            _connection = null;
+            if (_dataFile == null)
+                return;
+            try
+            {
+                _dataFile.SubmitChanges();
+            }
+            finally
+            {
+                _dataFile.Dispose();
+                _connection.Dispose();
+                _dataFile = null;
+                _connection = null;
+            }
         }
     }
 }

@@ -48,7 +48,7 @@ namespace WindDataVisual
         }
 
         bool _isRunning = false;
-        bool _stopSig = false;
+        volatile bool _stopSig = false;
         private void _btnDownLoad_Click(object sender, RoutedEventArgs e)
         {
             if (_isRunning)
@@ -241,7 +241,7 @@ namespace WindDataVisual
                                                             avgTime.AvgType = avgType;
                                                             avgTime.StartTime = firstTime;
 
-                                                            DateTime dtLast = firstTime;
+                                                            DateTime dtLast = firstTime.AddTicks(-1);
 
                                                             recvCount = 0;
                                                             WindDataAvgGennerator avg = new WindDataAvgGennerator();
@@ -314,6 +314,10 @@ namespace WindDataVisual
                             {
                                 AddInfo("[{0:t}] !!! 发生了异常", DateTime.Now);
                                 AddInfo(ex.Message);
+                            }
+                            finally
+                            {
+                                _mxProxy.Logout();
                             }
                             if (_stopSig)
                                 AddInfo("[{0:t}] 结束 ===== !!! 用户终止了加载过程。", DateTime.Now);

@@ -22,7 +22,7 @@ namespace WindDataVisual
         WNDMX.MXProxy _mxProxy = null;
 
         bool _isDowndLoading = false;
-        bool _stopDownLoading = false;
+        volatile bool _stopDownLoading = false;
 
         /// <summary>
         /// Gets or sets project
@@ -253,8 +253,6 @@ namespace WindDataVisual
                                 WindDataBin windData = _mxProxy.Client.ReadNextRealtimeWindData();
                                 if (windData == null)
                                 {
-                                    Project.SaveBasicInfo(dtBegin, dtEnd, total);
-                                    Project.EndSaveRawData();
                                     break;
                                 }
 
@@ -270,6 +268,8 @@ namespace WindDataVisual
                                 UpdateMessage(string.Format("下载中 ... {0}", total));
                                 NotifyProgress((windData.AcquiredTime - dtBegin).TotalSeconds / ts * 100);
                             }
+                            Project.SaveBasicInfo(dtBegin, dtEnd, total);
+                            Project.EndSaveRawData();
 
                             // 平均风时判断：除单次数据外其他平均值
                             if (avgType != AverageType.Original)
@@ -412,6 +412,8 @@ namespace WindDataVisual
                 {
                     try
                     {
+                        if (Project != null)
+                            Project.EndSaveRawData();
                         _mxProxy.Logout();
                     }
                     catch

@@ -52,7 +52,7 @@ namespace WindDataVisual
             Dispatcher.BeginInvoke(new Action(() => { _lstInfo.Items.Clear(); }));
         }
         bool _isRunning = false;
-        bool _stopSig = false;
+        volatile bool _stopSig = false;
         private void _btnLoad_Click(object sender, RoutedEventArgs e)
         {
             if(_isRunning)
@@ -108,6 +108,7 @@ namespace WindDataVisual
                 return;
             }
             _stopSig = false;
+            _isRunning = true;
             DataPresenter.SetAverageDataType(PresenterType.OnlineHistoric);
             DataPresenter.BeginLoadingData();
             string fileName = _tbxFileName.Text;
@@ -121,6 +122,8 @@ namespace WindDataVisual
                         var winds = LoadCSVFile(fileName);
                         foreach (var wd in winds)
                         {
+                            if (_stopSig)
+                                break;
                             var wdb = new WND3000.DB.wind_data()
                             {
                                 acq_time = wd.AcquiredTime,
@@ -148,6 +151,7 @@ namespace WindDataVisual
                 {
                     DataPresenter.EndLoadingData();
                 }));
+                _isRunning = false;
             }));
             th.Start();
         }
@@ -167,9 +171,9 @@ namespace WindDataVisual
                 while (!sr.EndOfStream)
                 {
                     var speedLine = sr.ReadLine().Split(',');
-                    var directionLine = sr.ReadLine().Split(',');
-                    var verticalSpeedLine = sr.ReadLine().Split(',');
-                    if (!string.IsNullOrEmpty(speedLine[1]))
+                    var directionLine = sr.ReadLine()?.Split(',');
+                    var verticalSpeedLine = sr.ReadLine()?.Split(',');
+                    if (verticalSpeedLine != null && speedLine.Length > 1 && !string.IsNullOrEmpty(speedLine[1]))
                     {
                         var wd = new WindData();
                         wd.AcquiredTime = DateTime.Parse(string.Format("{0} {1}", dateStr, speedLine[1]));

@@ -134,6 +134,7 @@ namespace WindDataVisual
                 {
                     this.Dispatcher.BeginInvoke(new Action(() =>
                     {
+                        mask.Done();
                         MessageBox.Show(string.Format("Load project throw excetion: {0} \r\n{1}", exp.Message, exp.StackTrace), "加载文件失败");
                     }));
                 }

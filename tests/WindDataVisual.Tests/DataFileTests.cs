@@ -65,6 +65,37 @@ namespace WindDataVisual.Tests
         }
 
         [Fact]
+        public void FailedSubmitKeepsEveryInsertedRowForTheNextSubmit()
+        {
+            var t0 = new DateTime(2026, 3, 1, 8, 0, 0);
+            using (var conn = Connect(Path.Combine(_folder, "b.wdf")))
+            using (var file = new WindCacheDataFile(conn))
+            {
+                file.CreateDatabase();
+                Execute(conn, "ALTER TABLE Basic_Info RENAME TO Basic_Info_Away");
+                file.Wind_Data.InsertOnSubmit(new Wind_Data { Acq_time = t0, Data = Profile(1).ToBinary(), Door_length = 1 });
+                file.Basic_Info.InsertOnSubmit(new Basic_Info { Average_type = -1, Data_count = 1, Start_time = t0, End_time = t0 });
+
+                Assert.ThrowsAny<Exception>(() => file.SubmitChanges());
+                Assert.Empty(file.Wind_Data);
+
+                Execute(conn, "ALTER TABLE Basic_Info_Away RENAME TO Basic_Info");
+                file.SubmitChanges();
+                Assert.Equal(t0, file.Wind_Data.Single().Acq_time);
+                Assert.Equal(1, file.Basic_Info.Single().Data_count);
+            }
+        }
+
+        private static void Execute(SqlCeConnection conn, string sql)
+        {
+            using (var command = conn.CreateCommand())
+            {
+                command.CommandText = sql;
+                command.ExecuteNonQuery();
+            }
+        }
+
+        [Fact]
         public void ProjectSaveCycleWritesRawDataFileAndReplacesAnOldOne()
         {
             var t0 = new DateTime(2026, 3, 1, 8, 0, 0);
@@ -76,6 +107,7 @@ namespace WindDataVisual.Tests
                 project.SaveRawData(new WindDataBin { AcquiredTime = t0.AddSeconds(i), NumberOfDoors = 2, Data = Profile(i, i + 1).ToBinary(), Location = i == 0 ? new GeoLocation(1f, 2f, 3f) : null });
             project.SaveBasicInfo(t0, t0.AddMinutes(1), 3);
             project.EndSaveRawData();
+            project.EndSaveRawData(); // the load screens end the file once more when their worker finishes
 
             using (var conn = Connect(Path.Combine(_folder, project.RawDataFileName)))
             using (var file = new WindCacheDataFile(conn))

@@ -17,7 +17,7 @@ namespace WindDataVisual
     public partial class CloudDownLoadDialog : Window
     {
         private bool _isRunning = false;
-        private bool _stopSig = false;
+        private volatile bool _stopSig = false;
         MXProxy _mxProxy = null;
         public CloudDownLoadDialog()
         {

@@ -23,7 +23,7 @@ namespace WindDataVisual
     {
         MXProxy _mxProxy = null;
         bool _isRunning = false;
-        bool _stopSig = false;
+        volatile bool _stopSig = false;
         public CloudDownloadCSVDialog()
         {
             InitializeComponent();
@@ -164,7 +164,7 @@ namespace WindDataVisual
                                             atg.AvgType = avgType;
                                             atg.StartTime = dtFirst;
 
-                                            DateTime dtLast = dtFirst;
+                                            DateTime dtLast = dtFirst.AddTicks(-1);
                                             nCnt = 0;
                                             WindDataAvgGennerator gen = new WindDataAvgGennerator();
                                             for (DateTime dt = atg.Current; dt <= dtTo; dt = atg.Next)
@@ -218,6 +218,10 @@ namespace WindDataVisual
                 {
                     AddInfo("[{0:t}] !!! 发生了异常", DateTime.Now);
                     AddInfo(ex.Message);
+                }
+                finally
+                {
+                    _mxProxy.Logout();
                 }
                 if (_stopSig)
                     AddInfo("[{0:t}] 结束 ===== !!! 用户终止了加载过程。", DateTime.Now);

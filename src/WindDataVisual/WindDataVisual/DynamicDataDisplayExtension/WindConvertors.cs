@@ -33,6 +33,7 @@ namespace WindDataVisual
 
         private static readonly double[] _middleValue = new double[] { 
                                                                       0,  
+                                                                      1 ,
                                                                       2 ,
                                                                       4 ,
                                                                       7 ,

@@ -42,7 +42,7 @@ namespace WindDataVisual
 
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if (value == null)
+            if (value == null || float.IsNaN((float)value))
                 return null;
 
             Geometry ret = null;

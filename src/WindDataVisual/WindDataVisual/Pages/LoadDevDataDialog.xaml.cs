@@ -26,7 +26,7 @@ namespace WindDataVisual
         private WND3000Proxy _client = null;
 
         private bool _isDowndLoading = false;
-        private bool _stopDownLoading = false;
+        private volatile bool _stopDownLoading = false;
 
         public WindAnalystProject Project { get; set; }
 
@@ -194,8 +194,6 @@ namespace WindDataVisual
                             WindDataBin wd = _client.ReadNextRealtimeWindData();
                             if (wd == null)
                             {
-                                Project.SaveBasicInfo(dtBegin, dtEnd, count);
-                                Project.EndSaveRawData();
                                 break;
                             }
 
@@ -213,6 +211,8 @@ namespace WindDataVisual
                             NotifyProgress((wd.AcquiredTime - dtBegin).TotalSeconds / totalSeconds * 100);                           
 
                         }
+                        Project.SaveBasicInfo(dtBegin, dtEnd, count);
+                        Project.EndSaveRawData();
                         if (avgType != AverageType.Raw)
                         {
                             AddMessage(string.Format("加载析构数据 ... {0}", countCal));
@@ -326,6 +326,8 @@ namespace WindDataVisual
                 {
                     try
                     {
+                        if (Project != null)
+                            Project.EndSaveRawData();
                         _client.Disconnect();
                     }
                     catch { }

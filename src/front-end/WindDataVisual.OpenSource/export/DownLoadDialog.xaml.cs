@@ -16,7 +16,7 @@ namespace WindDataVisual
     public partial class DownLoadDialog : Window
     {
         private bool _isRunning = false;
-        private bool _stopSig = false;
+        private volatile bool _stopSig = false;
         WND3000Proxy _client = null;
         public DownLoadDialog()
         {
@@ -141,6 +141,10 @@ namespace WindDataVisual
                                 {
                                     AddInfo("[{0:t}] !!! 发生了异常", DateTime.Now);
                                     AddInfo(ex.Message);
+                                }
+                                finally
+                                {
+                                    _client.Disconnect();
                                 }
                             }
                             if (_stopSig)

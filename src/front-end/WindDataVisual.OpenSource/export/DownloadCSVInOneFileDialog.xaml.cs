@@ -21,7 +21,7 @@ namespace WindDataVisual
     {
         WND3000Proxy _client = null;
         private bool _isRunning = false;
-        private bool _stopSig = false;
+        private volatile bool _stopSig = false;
         public DownloadCSVInOneFileDialog()
         {
             InitializeComponent();
@@ -182,7 +182,7 @@ namespace WindDataVisual
                                                     AvgTimeGennerator gennerator = new AvgTimeGennerator();
                                                     gennerator.AvgType = avgType;
                                                     gennerator.StartTime = acqStart;
-                                                    DateTime dtLast = acqStart;
+                                                    DateTime dtLast = acqStart.AddTicks(-1);
                                                     count = 0;
                                                     var sampler = new WindDataAvgGennerator();
                                                     string fileNameTest = string.Format(@"{0}\{1}_{2}_{3}_{4}.{5}", folderName, devName, dtFrom.ToString("yyyyMMddHHmm"), dtTo.ToString("yyyyMMddHHmm"), avgType, "csv");
@@ -236,6 +236,10 @@ namespace WindDataVisual
                                 {
                                     AddInfo("[{0:t}] !!! 发生了异常", DateTime.Now);
                                     AddInfo(ex.Message);
+                                }
+                                finally
+                                {
+                                    _client.Disconnect();
                                 }
                                 if (_stopSig)
                                     AddInfo("[{0:t}] 结束 ===== !!! 用户终止了加载过程。", DateTime.Now);

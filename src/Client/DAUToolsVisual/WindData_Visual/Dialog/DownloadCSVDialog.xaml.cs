@@ -18,7 +18,7 @@ namespace WindDataVisual
     public partial class DownloadCSVDialog : System.Windows.Window
     {
         bool _isRunning = false;
-        bool _stopSig = false;
+        volatile bool _stopSig = false;
         WND3000Proxy _client = null;
         public DownloadCSVDialog()
         {
@@ -152,7 +152,7 @@ namespace WindDataVisual
                             AvgTimeGennerator timeGen = new AvgTimeGennerator();
                             timeGen.AvgType = avgType;
                             timeGen.StartTime = firstTime;
-                            DateTime dtLast = firstTime;
+                            DateTime dtLast = firstTime.AddTicks(-1);
                             count = 0;
                             WindDataAvgGennerator avgGen = new WindDataAvgGennerator();
                             for (DateTime dt = timeGen.Current; dt <= dtTo; dt = timeGen.Next)
@@ -195,6 +195,10 @@ namespace WindDataVisual
             {
                 AddInfo("[{0:t}] !!! 发生了异常", DateTime.Now);
                 AddInfo(ex.Message);
+            }
+            finally
+            {
+                _client.Disconnect();
             }
             if (_stopSig) AddInfo("[{0:t}] 结束 ===== !!! 用户终止了加载过程。", DateTime.Now);
             else AddInfo("[{0:t}] 结束 ==========", DateTime.Now);

@@ -29,7 +29,7 @@ namespace WindDataVisual
         public DownloadingState DownLoadingResult { get; set; }
 
         private bool _isDowndLoading = false;
-        private bool _stopDownLoading = false;
+        private volatile bool _stopDownLoading = false;
 
         public LoadDataFileDialog()
         {
@@ -93,8 +93,8 @@ namespace WindDataVisual
                             //3. 获取时间段
                             DateTime[] days =  dataFile.Wind_Data.Select(data=>data.Acq_time.Date).Distinct().ToArray();
                             int dayCount = days.Count();
-                            DateTime minDay = days.First();
-                            DateTime maxDay = days.Last();
+                            DateTime minDay = days.FirstOrDefault();
+                            DateTime maxDay = days.LastOrDefault();
 
                             this.Dispatcher.BeginInvoke(new Action(() =>
                             {
@@ -126,6 +126,17 @@ namespace WindDataVisual
                     cbxTypes.IsEnabled = true;
                     btnLoad.IsEnabled = true;
                 }));
+            });
+            worker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler((sender, obj) =>
+            {
+                if (obj.Error != null)
+                {
+                    infoBoardFromFile.State = InfoBoardState.Error;
+                    infoBoardFromFile.Infomation = "不是有效的数据文件，请重新选择文件";
+                    btnOpenFile.IsEnabled = true;
+                    cbxTypes.IsEnabled = true;
+                    btnLoad.IsEnabled = true;
+                }
             });
             worker.RunWorkerAsync();
         }
@@ -173,6 +184,7 @@ namespace WindDataVisual
                 return;
             }
 
+            _dataFileName = txtFileName.Text;
             _stopDownLoading = false;
             _isDowndLoading = true;
             btnLoad.Content = "停止";
@@ -356,13 +368,16 @@ namespace WindDataVisual
                         conn.Dispose();
 
                         SetButtonState(DownLoadingResult);
-
-                        _isDowndLoading = false;
                     }
-                    catch (Exception)
-                    { }
+                    catch (Exception ex)
+                    {
+                        AddMessage("发生了异常，加载失败！");
+                        AddMessage(ex.Message);
+                        DownLoadingResult = DownloadingState.Failed;
+                    }
                     finally
                     {
+                        _isDowndLoading = false;
                         AddMessage("===<< 结束风廓线数据加载 >>==");
                         SetButtonState(DownLoadingResult);
                     }
