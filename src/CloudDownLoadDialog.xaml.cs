@@ -158,7 +158,7 @@ namespace WindDataVisual
 
                                             Basic_Info bi = new Basic_Info()
                                             {
-                                                Average_type = -1,
+                                                Average_type = (int)AverageType.Raw,
                                                 Data_count = count,
                                                 Start_time = acqStart,
                                                 End_time = acqEnd,

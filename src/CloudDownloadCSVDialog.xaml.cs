@@ -102,7 +102,7 @@ namespace WindDataVisual
                         if (wdInfo != null)
                         {
                             //realtime
-                            if (avgType == AverageType.Realtime)
+                            if (avgType == AverageType.Raw)
                             {
                                 AddInfo(">>> 下载原始数据 ... 0");
                                 _mxProxy.Client.BeginQueryRealtimeWindData(dtFrom, dtTo);
@@ -237,19 +237,19 @@ namespace WindDataVisual
         private AverageType GetAvgType()
         {
             if (_rd5Min.IsChecked == true)
-                return AverageType.MIN_5;
+                return AverageType.Average5Minute;
             if (_rd10Min.IsChecked == true)
-                return AverageType.MIN_10;
+                return AverageType.Average10Minute;
             if (_rd15Min.IsChecked == true)
-                return AverageType.MIN_15;
+                return AverageType.Average15Minute;
             if (_rd30Min.IsChecked == true)
-                return AverageType.MIN_30;
+                return AverageType.Average30Minute;
             if (_rd1Hr.IsChecked == true)
-                return AverageType.MIN_60;
+                return AverageType.Average1Hour;
             if (_rdRealtime.IsChecked == true)
-                return AverageType.Realtime;
+                return AverageType.Raw;
 
-            return AverageType.MIN_5;
+            return AverageType.Average5Minute;
         }
 
         private void SetControlRunning()

@@ -136,7 +136,7 @@ namespace WindDataVisual
 
                                     if (lidar != null)
                                     {
-                                        if (avgType == AverageType.Realtime)
+                                        if (avgType == AverageType.Raw)
                                         {
                                             AddInfo(">>> 下载原始数据 ... 0");
 
@@ -333,14 +333,14 @@ namespace WindDataVisual
 
         private AverageType GetAvgType()
         {
-            if (_rd5Min.IsChecked == true) return AverageType.Type5Min;
-            if (_rd10Min.IsChecked == true) return AverageType.Type10Min;
-            if (_rd15Min.IsChecked == true) return AverageType.Type15Min;
-            if (_rd30Min.IsChecked == true) return AverageType.Type30Min;
-            if (_rd1Hr.IsChecked == true) return AverageType.TypeHourly;
-            if (_rdRealtime.IsChecked == true) return AverageType.Realtime;
+            if (_rd5Min.IsChecked == true) return AverageType.Average5Minute;
+            if (_rd10Min.IsChecked == true) return AverageType.Average10Minute;
+            if (_rd15Min.IsChecked == true) return AverageType.Average15Minute;
+            if (_rd30Min.IsChecked == true) return AverageType.Average30Minute;
+            if (_rd1Hr.IsChecked == true) return AverageType.Average1Hour;
+            if (_rdRealtime.IsChecked == true) return AverageType.Raw;
 
-            return AverageType.Type5Min;
+            return AverageType.Average5Minute;
         }
         private void SetControlRunning()
         {

@@ -89,7 +89,7 @@ namespace WindDataVisual
                 {
                     AddInfo("[{0:t}] ------ 连接设备未成功，请检查网络！ ------", DateTime.Now);
                 }
-                else if (avgType == AverageType.Realtime)
+                else if (avgType == AverageType.Raw)
                 {
                     AddInfo("[{0:t}] ------ 开始加载数据 ------", DateTime.Now);
                     AddInfo(">>> 下载 ... 0");
@@ -208,13 +208,13 @@ namespace WindDataVisual
 
         private AverageType GetAvgType()
         {
-            if (this._rd5Min.IsChecked == true) return AverageType.AvgIn5Min;
-            if (this._rd10Min.IsChecked == true) return AverageType.AvgIn10Min;
-            if (this._rd15Min.IsChecked == true) return AverageType.AvgIn15Min;
-            if (this._rd30Min.IsChecked == true) return AverageType.AvgIn30Min;
-            if (this._rd1Hr.IsChecked == true) return AverageType.AvgIn1Hour;
-            if (this._rdRealtime.IsChecked == true) return AverageType.Realtime;
-            return AverageType.AvgIn5Min;
+            if (this._rd5Min.IsChecked == true) return AverageType.Average5Minute;
+            if (this._rd10Min.IsChecked == true) return AverageType.Average10Minute;
+            if (this._rd15Min.IsChecked == true) return AverageType.Average15Minute;
+            if (this._rd30Min.IsChecked == true) return AverageType.Average30Minute;
+            if (this._rd1Hr.IsChecked == true) return AverageType.Average1Hour;
+            if (this._rdRealtime.IsChecked == true) return AverageType.Raw;
+            return AverageType.Average5Minute;
         }
 
         private void SetControlRunning()

@@ -102,7 +102,7 @@ namespace WindDataVisual
                                     else
                                     {
                                         int count = 0;
-                                        if (avgType == AverageType.原始数据)
+                                        if (avgType == AverageType.Raw)
                                         {
                                             AddInfo("[{0:t}] ------ 开始加载数据 ------", DateTime.Now);
                                             AddInfo(">>> 下载 ... 0");
@@ -260,19 +260,19 @@ namespace WindDataVisual
         private AverageType GetAvgType()
         {
             if (_rd5Min.IsChecked == true)
-                return AverageType.Min5;
+                return AverageType.Average5Minute;
             else if (_rd10Min.IsChecked == true)
-                return AverageType.Min10;
+                return AverageType.Average10Minute;
             else if (_rd15Min.IsChecked == true)
-                return AverageType.Min15;
+                return AverageType.Average15Minute;
             else if (_rd30Min.IsChecked == true)
-                return AverageType.Min30;
+                return AverageType.Average30Minute;
             else if (_rd1Hr.IsChecked == true)
-                return AverageType.Hr1;
+                return AverageType.Average1Hour;
             else if (_rdRealtime.IsChecked == true)
-                return AverageType.原始数据;
+                return AverageType.Raw;
 
-            return AverageType.Min5;
+            return AverageType.Average5Minute;
         }
 
         private void SetControlRunning()

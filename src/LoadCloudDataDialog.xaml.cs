@@ -124,19 +124,19 @@ namespace WindDataVisual
         AverageType GetAvgType()
         {
             if (cbxTypes.SelectedIndex == 0)
-                return AverageType.FiveSeconds;
+                return AverageType.Average5Second;
             else if (cbxTypes.SelectedIndex == 1)
-                return AverageType.TenSeconds;
+                return AverageType.Average10Second;
             else if (cbxTypes.SelectedIndex == 2)
-                return AverageType.Minute;
+                return AverageType.Average1Minute;
             else if (cbxTypes.SelectedIndex == 3)
-                return AverageType.TenMinutes;
+                return AverageType.Average10Minute;
             else if (cbxTypes.SelectedIndex == 4)
-                return AverageType.Hour;
+                return AverageType.Average1Hour;
             else if (cbxTypes.SelectedIndex == 5)
-                return AverageType.Original;
+                return AverageType.Raw;
             else
-                return AverageType.FiveSeconds;
+                return AverageType.Average5Second;
         }
 
         void OnProcessDownLoading()
@@ -259,7 +259,7 @@ namespace WindDataVisual
                                 dataList.Add(windData);
                                 Project.SaveRawData(windData);
 
-                                if (avgType == AverageType.Original)
+                                if (avgType == AverageType.Raw)
                                 {
                                     Project.WindDatas.Add(windData);
                                 }
@@ -272,7 +272,7 @@ namespace WindDataVisual
                             Project.EndSaveRawData();
 
                             // 平均风时判断：除单次数据外其他平均值
-                            if (avgType != AverageType.Original)
+                            if (avgType != AverageType.Raw)
                             {
                                 AddMessage(string.Format("加载析构数据 ... {0}", finished));
 

@@ -458,19 +458,19 @@ namespace WindDataVisual
         private AverageType GetAvgType()
         {
             if (cbxTypes.SelectedIndex == 0)
-                return AverageType.AverageRaw;
+                return AverageType.Raw;
             else if (cbxTypes.SelectedIndex == 1)
-                return AverageType.Average10s;
+                return AverageType.Average10Second;
             else if (cbxTypes.SelectedIndex == 2)
-                return AverageType.Average2m;
+                return AverageType.Average2Minute;
             else if (cbxTypes.SelectedIndex == 3)
-                return AverageType.Average5m;
+                return AverageType.Average5Minute;
             else if (cbxTypes.SelectedIndex == 4)
-                return AverageType.Average10m;
+                return AverageType.Average10Minute;
             else if (cbxTypes.SelectedIndex == 5)
                 return AverageType.IgnoreSignal;
             else
-                return AverageType.AverageRaw;
+                return AverageType.Raw;
         }
     }
 }

@@ -75,13 +75,13 @@ namespace WindDataVisual
 
         private AverageType GetAvgType()
         {
-            if (cbxTypes.SelectedIndex == 0) return AverageType.Second;
-            else if (cbxTypes.SelectedIndex == 1) return AverageType.TenSec;
-            else if (cbxTypes.SelectedIndex == 2) return AverageType.OneMin;
-            else if (cbxTypes.SelectedIndex == 3) return AverageType.FiveMin;
-            else if (cbxTypes.SelectedIndex == 4) return AverageType.TenMin;
+            if (cbxTypes.SelectedIndex == 0) return AverageType.Average1Second;
+            else if (cbxTypes.SelectedIndex == 1) return AverageType.Average10Second;
+            else if (cbxTypes.SelectedIndex == 2) return AverageType.Average1Minute;
+            else if (cbxTypes.SelectedIndex == 3) return AverageType.Average5Minute;
+            else if (cbxTypes.SelectedIndex == 4) return AverageType.Average10Minute;
             else if (cbxTypes.SelectedIndex == 5) return AverageType.Raw;
-            return AverageType.Second;
+            return AverageType.Average1Second;
         }
 
         private void OnProcessDownLoading()

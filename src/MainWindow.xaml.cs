@@ -106,7 +106,7 @@ namespace WindDataVisual
                             AverageTypes = "1小时 均值";
                         if (project.AverageType == AverageType.Average30Minute)
                             AverageTypes = "30分钟 均值";
-                        if (project.AverageType == AverageType.NoAverage)
+                        if (project.AverageType == AverageType.Raw)
                             AverageTypes = "实时(原始)风数据";
                         _gridProject.Visibility = System.Windows.Visibility.Visible;
                         if (project.SourceType == Wind.Data.DataSourceType.File)

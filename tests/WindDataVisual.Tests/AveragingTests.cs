@@ -41,15 +41,15 @@ namespace WindDataVisual.Tests
         [Fact]
         public void WindowsEndOnWholeMultiplesFromMidnight()
         {
-            var fiveMinutes = new AvgTimeGennerator { AvgType = AverageType.Min5, StartTime = new DateTime(2026, 3, 1, 8, 3, 20) };
+            var fiveMinutes = new AvgTimeGennerator { AvgType = AverageType.Average5Minute, StartTime = new DateTime(2026, 3, 1, 8, 3, 20) };
             Assert.Equal(new DateTime(2026, 3, 1, 8, 5, 0), fiveMinutes.Current);
             Assert.Equal(new DateTime(2026, 3, 1, 8, 10, 0), fiveMinutes.Next);
             Assert.Equal(new DateTime(2026, 3, 1, 8, 10, 0), fiveMinutes.Current);
 
-            var hourly = new AvgTimeGennerator { AvgType = AverageType.TypeHourly, StartTime = new DateTime(2026, 3, 1, 23, 0, 0) };
+            var hourly = new AvgTimeGennerator { AvgType = AverageType.Average1Hour, StartTime = new DateTime(2026, 3, 1, 23, 0, 0) };
             Assert.Equal(new DateTime(2026, 3, 2, 0, 0, 0), hourly.Current);
 
-            var raw = new AvgTimeGennerator { AvgType = AverageType.AverageRaw, StartTime = new DateTime(2026, 3, 1, 8, 0, 0, 500) };
+            var raw = new AvgTimeGennerator { AvgType = AverageType.Raw, StartTime = new DateTime(2026, 3, 1, 8, 0, 0, 500) };
             Assert.Equal(new DateTime(2026, 3, 1, 8, 0, 1), raw.Current);
             Assert.Equal(new DateTime(2026, 3, 1, 8, 0, 2), raw.Next);
         }
@@ -74,7 +74,7 @@ namespace WindDataVisual.Tests
                 using (var conn = DataFileTests.Connect(Path.Combine(folder, "raw.wdf")))
                 using (var dataFile = new WindCacheDataFile(conn))
                 {
-                    var gennerator = new AvgTimeGennerator { AvgType = AverageType.Average5m, StartTime = dtBegin };
+                    var gennerator = new AvgTimeGennerator { AvgType = AverageType.Average5Minute, StartTime = dtBegin };
                     var dataGennerator = new WindDataAvgGennerator();
                     DateTime dtLast = dtBegin;
                     for (DateTime dt = gennerator.Current; dt <= dtEnd; dt = gennerator.Next)
