@@ -208,7 +208,7 @@ namespace WindDataVisual
                     {
                         AddInfo("失败，网络超时。 ");
                     }
-                    else if (lr == LoginResult.UnauthorizedAccess || lr == LoginResult.UnknownUser)
+                    else if (lr == LoginResult.LoginFailed || lr == LoginResult.NotLoggedIn)
                     {
                         AddInfo("登录失败，请检查用户名和密码。 ");
                     }

@@ -301,11 +301,11 @@ namespace WindDataVisual
                                         AddInfo("失败，设备不存在！");
                                     }
                                 }
-                                else if (result == WNDMX.LoginResult.NetTimeout)
+                                else if (result == WNDMX.LoginResult.Timeout)
                                 {
                                     AddInfo("失败，网络超时。 ");
                                 }
-                                else if (result == WNDMX.LoginResult.AuthenticationFailed || result == WNDMX.LoginResult.UserIsLoggedOut)
+                                else if (result == WNDMX.LoginResult.LoginFailed || result == WNDMX.LoginResult.NotLoggedIn)
                                 {
                                     AddInfo("登录失败，请检查用户名和密码。 ");
                                 }
@@ -430,7 +430,7 @@ namespace WindDataVisual
             if (mxProxy.CheckIDInfo())
                 dlg.InitReason = WNDMX.LoginResult.Success;
             else
-                dlg.InitReason = WNDMX.LoginResult.UserIsLoggedOut;
+                dlg.InitReason = WNDMX.LoginResult.NotLoggedIn;
 
             if (dlg.ShowDialog() == true)
             {

@@ -98,7 +98,7 @@ namespace WindDataVisual
             dlg.MXClient = mx;
 
             if (mx.CheckIDInfo())
-                dlg.InitReason = WNDMX.LoginResult.CommonLogin;
+                dlg.InitReason = WNDMX.LoginResult.Success;
             else
                 dlg.InitReason = WNDMX.LoginResult.LoginFailed;
 
@@ -380,10 +380,10 @@ namespace WindDataVisual
                     {
                         switch (ret)
                         {
-                            case WNDMX.LoginResult.ErrorSystem:
+                            case WNDMX.LoginResult.Timeout:
                                 AddMessage("失败，网络超时。 ");
                                 break;
-                            case WNDMX.LoginResult.FailedExpiredTimeStamp:
+                            case WNDMX.LoginResult.NotLoggedIn:
                             case WNDMX.LoginResult.LoginFailed:
                                 AddMessage("登录失败，请检查用户名和密码。 ");
                                 break;

@@ -109,7 +109,7 @@ namespace WindDataVisual
                         if (project.AverageType == AverageType.Raw)
                             AverageTypes = "实时(原始)风数据";
                         _gridProject.Visibility = System.Windows.Visibility.Visible;
-                        if (project.SourceType == Wind.Data.DataSourceType.File)
+                        if (project.SourceType == Wind.Data.DataSourceType.DataFile)
                         {
 
                             _txbProjectNameTitle.Text = "数据文件";

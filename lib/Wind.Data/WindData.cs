@@ -42,7 +42,6 @@ namespace Wind.Data
     public enum DataSourceType
     {
         DataFile,
-        File = DataFile,
         Device,
         CloudData
     }
