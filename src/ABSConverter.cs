@@ -10,9 +10,7 @@ namespace WindDataVisual
 		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
 			if (value == null) return  double.NaN;
-			float fAbs = Math.Abs((float)value );
-			
-			return fAbs;
+			return Math.Abs((float)value);
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

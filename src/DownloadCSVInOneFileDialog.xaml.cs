@@ -185,9 +185,9 @@ namespace WindDataVisual
                                                     DateTime dtLast = acqStart.AddTicks(-1);
                                                     count = 0;
                                                     var sampler = new WindDataAvgGennerator();
-                                                    string fileNameTest = string.Format(@"{0}\{1}_{2}_{3}_{4}.{5}", folderName, devName, dtFrom.ToString("yyyyMMddHHmm"), dtTo.ToString("yyyyMMddHHmm"), avgType, "csv");
+                                                    string avgFileName = string.Format(@"{0}\{1}_{2}_{3}_{4}.{5}", folderName, devName, dtFrom.ToString("yyyyMMddHHmm"), dtTo.ToString("yyyyMMddHHmm"), avgType, "csv");
 
-                                                    using (StreamWriter writer = new StreamWriter(fileNameTest, false, Encoding.UTF8))
+                                                    using (StreamWriter writer = new StreamWriter(avgFileName, false, Encoding.UTF8))
                                                     {
                                                         writer.WriteLine("时间, 高度(m),水平风向(°),水平风速(m/s),垂直风速(m/s)");
 

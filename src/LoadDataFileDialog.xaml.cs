@@ -90,7 +90,7 @@ namespace WindDataVisual
 
                         if (dataInfo != null)
                         { 
-                            //3. 获取时间段
+                            //获取时间段
                             DateTime[] days =  dataFile.Wind_Data.Select(data=>data.Acq_time.Date).Distinct().ToArray();
                             int dayCount = days.Count();
                             DateTime minDay = days.FirstOrDefault();
@@ -99,11 +99,6 @@ namespace WindDataVisual
                             this.Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 this.tbxComment.Text = dataInfo.Data_count.ToString();
-
-                                if(!string.IsNullOrEmpty(tbxComment.Text))
-                                {
-                                    Expander expander = this.Template.FindName("expander", this) as Expander;                                  
-                                }
 
                                 infoBoardFromFile.State = InfoBoardState.Success;
                                 infoBoardFromFile.Infomation = "验证通过，可以加载";
@@ -200,7 +195,7 @@ namespace WindDataVisual
                         AddMessage("===<< 开始加载风廓线雷达数据 >>==");
 
                         int count = 0;
-                        //1.打开数据文件
+                        //打开数据文件
                         System.Data.SqlServerCe.SqlCeConnectionStringBuilder sb = new System.Data.SqlServerCe.SqlCeConnectionStringBuilder();
                         sb.TempFileMaxSize = 1024;
                         sb.MaxDatabaseSize = 1024;
@@ -215,7 +210,7 @@ namespace WindDataVisual
 
                             if (dataInfo != null)
                             {
-                                //2. 获取文件信息
+                                //获取文件信息
                                 System.IO.FileInfo fileInfo = new System.IO.FileInfo(_dataFileName);
                                 Project = new WindAnalystProject();
                                 Project.SourceType = DataSourceType.DataFile;

@@ -33,7 +33,7 @@ namespace WindDataVisual
         public DownloadingState DownLoadingResult { get; set; }
 
         public static readonly DependencyProperty SavedPathProperty =
-                        DependencyProperty.Register("SavedPath", typeof(string), typeof(LoadDevDataDialog), new PropertyMetadata((PropertyChangedCallback)null));
+                        DependencyProperty.Register("SavedPath", typeof(string), typeof(LoadDevDataDialog), new PropertyMetadata(null));
 
 
         public string SavedPath
@@ -412,8 +412,7 @@ namespace WindDataVisual
 
             var fdia = new System.Windows.Forms.FolderBrowserDialog();
             fdia.SelectedPath = SavedPath;
-            var ret = fdia.ShowDialog();
-            if (ret == System.Windows.Forms.DialogResult.OK)
+            if (fdia.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 SavedPath = fdia.SelectedPath;
             }

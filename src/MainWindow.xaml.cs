@@ -21,7 +21,7 @@ namespace WindDataVisual
     /// </summary>
     public partial class MainWindow : Window, IWindDataPresenter
     {
-        string AverageTypes;
+        string _averageTypeText;
 
 
         DateTime _avg1stTime;
@@ -97,17 +97,17 @@ namespace WindDataVisual
                         _dvWind.OnLoadingCaculatedDataEnd();
 
                         if (project.AverageType == AverageType.Average5Minute)
-                            AverageTypes = "5分钟 均值";
+                            _averageTypeText = "5分钟 均值";
                         if (project.AverageType == AverageType.Average10Minute)
-                            AverageTypes = "10分钟 均值";
+                            _averageTypeText = "10分钟 均值";
                         if (project.AverageType == AverageType.Average15Minute)
-                            AverageTypes = "15分钟 均值";
+                            _averageTypeText = "15分钟 均值";
                         if (project.AverageType == AverageType.Average1Hour)
-                            AverageTypes = "1小时 均值";
+                            _averageTypeText = "1小时 均值";
                         if (project.AverageType == AverageType.Average30Minute)
-                            AverageTypes = "30分钟 均值";
+                            _averageTypeText = "30分钟 均值";
                         if (project.AverageType == AverageType.Raw)
-                            AverageTypes = "实时(原始)风数据";
+                            _averageTypeText = "实时(原始)风数据";
                         _gridProject.Visibility = System.Windows.Visibility.Visible;
                         if (project.SourceType == Wind.Data.DataSourceType.DataFile)
                         {
@@ -115,7 +115,7 @@ namespace WindDataVisual
                             _txbProjectNameTitle.Text = "数据文件";
                             _txbProjectName.Text = project.RawDataFileName;
                             _txbProjectTime.Text = string.Format("{0} 至 {1}", project.DataBeginTime.ToString("yyyy-MM-dd HH:mm:ss"), project.DataEndTime.ToString("yyyy-MM-dd HH:mm:ss"));
-                            _txbProjectType.Text = AverageTypes;
+                            _txbProjectType.Text = _averageTypeText;
                             _txbProjectDesc.Text = string.Format(">> 更新了{0}条风廓线数据", project.WindDatas.Count);
                         }
                         else
@@ -124,7 +124,7 @@ namespace WindDataVisual
                             _txbProjectNameTitle.Text = "设备编号";
                             _txbProjectName.Text = project.DevName;
                             _txbProjectTime.Text = string.Format("{0} 至 {1}", project.DataBeginTime.ToString("yyyy-MM-dd HH:mm:ss"), project.DataEndTime.ToString("yyyy-MM-dd HH:mm:ss"));
-                            _txbProjectType.Text = AverageTypes;
+                            _txbProjectType.Text = _averageTypeText;
                             _txbProjectDesc.Text = string.Format(">> 更新了{0}条风廓线数据", project.WindDatas.Count);
                         }
                         mask.Done();

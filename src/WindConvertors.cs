@@ -90,8 +90,7 @@ namespace WindDataVisual
 
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            var angle = ((float)value + 180d) % 360d;
-            return angle;
+            return ((float)value + 180d) % 360d;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
